@@ -4,12 +4,9 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
-using Jotunn;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using Jotunn.Entities;
 using Jotunn.Configs;
-using Jotunn.Extensions;
 using Object = UnityEngine.Object;
 
 namespace NeroMod
