@@ -66,6 +66,20 @@ namespace NeroMod.Tests
         {
             using var world = new TestWorld(("../config/nero.neroball.cfg", Encoding.UTF8.GetBytes("[Ball]\nBallHeldX = 0.1\nBallHeldY = -0.2\n")));
             Assert.Equal(new Vector3(0.1f, -0.2f, 0f), world.Prefab("Masterball").transform.Find("attach").Find("model").localPosition);
+
+            // An "attach" that holds the mesh itself gets a "ballPivot" child at the offset instead.
+            var ball = new GameObject("ball");
+            var attach = new GameObject("attach");
+            attach.transform.SetParent(ball.transform);
+            var mesh = attach.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            attach.AddComponent<MeshRenderer>();
+            world.Call("NeroMod.Neroball", "OffsetHeldVisual", ball, new Vector3(0f, 0f, 0.3f));
+            var pivot = attach.transform.Find("ballPivot");
+            Assert.Equal(new Vector3(0f, 0f, 0.3f), pivot.localPosition);
+            Assert.Same(mesh, pivot.GetComponent<MeshFilter>().sharedMesh);
+            Assert.NotNull(pivot.GetComponent<MeshRenderer>());
+            Assert.Null(attach.GetComponent<MeshFilter>());
+            Assert.Null(attach.GetComponent<MeshRenderer>());
         }
 
         [Fact]
