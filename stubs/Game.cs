@@ -247,7 +247,6 @@ public class Recipe
 public class ObjectDB
 {
     public static ObjectDB instance;
-    public readonly List<GameObject> m_items = new List<GameObject>();
     public readonly List<Recipe> m_recipes = new List<Recipe>();
 }
 
@@ -288,12 +287,7 @@ public class ZNetScene
         shared.m_maxStackSize = 50;
         shared.m_attack.m_attackProjectile = projectile;
         foreach (var name in new[] { "Stone", "LeatherScraps", "Coal" })
-        {
-            var item = Prefab(name, typeof(ItemDrop), typeof(ZNetView));
-            item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
-            ObjectDB.instance.m_items.Add(item);
-        }
-        ObjectDB.instance.m_items.Add(ooze);
+            Prefab(name, typeof(ItemDrop), typeof(ZNetView)).GetComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
 
         var wolf = Prefab("Wolf", typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(ZNetView), typeof(Collider));
         wolf.GetComponent<Character>().m_health = 80f;

@@ -44,7 +44,6 @@ namespace Jotunn.Managers
         public bool AddItem(CustomItem item)
         {
             PrefabManager.Instance.AddPrefab(item.ItemPrefab);
-            ObjectDB.instance.m_items.Add(item.ItemPrefab);
             var config = item.ItemConfig;
             if (config?.Requirements != null && config.Requirements.Length > 0)
                 ObjectDB.instance.m_recipes.Add(new Recipe
