@@ -63,7 +63,7 @@ public static class HostRunner
                     break;
                 case "give":
                     int n = a.Length > 2 ? int.Parse(a[2]) : 1;
-                    for (int i = 0; i < n; i++) player.Pickup(Object.Instantiate(ItemPrefab(a[1]), player.transform.position, Quaternion.identity));
+                    for (int i = 0; i < n; i++) GiveItem(player, ItemPrefab(a[1]));
                     Console.WriteLine($"gave {n} {a[1]}");
                     break;
                 case "craft":
@@ -109,11 +109,15 @@ public static class HostRunner
         return prefab?.GetComponent<ItemDrop>() != null ? prefab : throw new ArgumentException("no item " + name);
     }
 
+    // A new drop of the item at the player, picked up at once.
+    private static void GiveItem(Player player, GameObject prefab)
+        => player.Pickup(Object.Instantiate(prefab, player.transform.position, Quaternion.identity));
+
     private static string NameOf(ItemDrop.ItemData item) => item.m_dropPrefab?.name ?? item.m_shared.m_name;
 
     private static void SwitchPlayer(string name, long id)
     {
-        if (!Players.TryGetValue(id, out var player) || player == null)
+        if (!Players.TryGetValue(id, out var player))
         {
             player = new GameObject("Player").AddComponent<Player>();
             player.m_playerName = name;
@@ -141,7 +145,7 @@ public static class HostRunner
             foreach (var it in items.Where(it => NameOf(it) == r.m_resItem.name).Take(r.m_amount).ToList())
                 player.GetInventory().RemoveItem(it);
         for (int i = 0; i < recipe.m_amount; i++)
-            player.Pickup(Object.Instantiate(recipe.m_item.gameObject, player.transform.position, Quaternion.identity));
+            GiveItem(player, recipe.m_item.gameObject);
         Console.WriteLine($"crafted {recipe.m_amount} {name} at {recipe.m_craftingStation?.name}");
     }
 
