@@ -13,7 +13,7 @@ namespace NeroMod
 {
     /// <summary>
     /// Throwable Nero-catching object.
-    /// - Neroball: empty, throw at Nero ? ball + Nero into inventory (level/health/pet name preserved);
+    /// - Neroball: empty, throw at Nero → ball + Nero into inventory (level/health/pet name preserved);
     ///   throw a filled one off the ground to let him out; an empty Neroball comes back.
     /// - Masterball: craftable. Throw it off the ground anywhere to unleash Moder (the Dragon), tamed.
     ///   Throw it at Moder to put her back in.
