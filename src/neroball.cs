@@ -853,7 +853,7 @@ namespace NeroMod
         }
 
         /// <summary>Swap body mesh and material to the ball look and switch off the ooze's particles and lights. Applied to the item prefab and the thrown projectile.</summary>
-        private static void ApplyBallVisual(GameObject prefab, bool full)
+        private static void ApplyBallVisual(GameObject prefab, bool master)
         {
             try
             {
@@ -871,7 +871,7 @@ namespace NeroMod
                 {
                     // One material, built from the first renderer's material, is shared by every
                     // renderer.
-                    var mat = MakeBallMaterial(mrs[0].sharedMaterial, full);
+                    var mat = MakeBallMaterial(mrs[0].sharedMaterial, master);
                     foreach (var mr in mrs)
                         mr.sharedMaterials = new[] { mat };
                 }
@@ -999,11 +999,11 @@ namespace NeroMod
             return tex;
         }
 
-        private static Sprite BuildIcon(bool full)
+        private static Sprite BuildIcon(bool master)
         {
             try
             {
-                var body = full ? new Color(0.5f, 0.2f, 0.72f) : new Color(0.85f, 0.12f, 0.12f);
+                var body = master ? new Color(0.5f, 0.2f, 0.72f) : new Color(0.85f, 0.12f, 0.12f);
                 var stripe = new Color(0.95f, 0.45f, 0.7f);
                 var white = new Color(0.95f, 0.95f, 0.95f);
                 var dark = new Color(0.05f, 0.05f, 0.05f);
@@ -1023,7 +1023,7 @@ namespace NeroMod
                         else if (r > 25.5f) c = dark;
                         else if (Mathf.Abs(dy) < 3f) c = dark;
                         else c = dy > 0f ? body : white;
-                        if (full && dy > 8f && r <= 25.5f)
+                        if (master && dy > 8f && r <= 25.5f)
                         {
                             float eu = Mathf.Min(Mathf.Abs(dx - 12f), Mathf.Abs(dx + 12f));
                             if (Mathf.Sqrt(eu * eu + (dy - 15f) * (dy - 15f)) < 5f) c = stripe;
