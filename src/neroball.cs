@@ -788,33 +788,33 @@ namespace NeroMod
                         if (System.Text.Encoding.ASCII.GetString(br.ReadBytes(4)) != "NBAL")
                             throw new IOException("bad neroball_mesh.bin magic");
                         br.ReadInt32(); // version
-                        int src = br.ReadInt32();
-                        var sv = new Vector3[src];
-                        var sn = new Vector3[src];
-                        var su = new Vector2[src];
-                        for (int i = 0; i < src; i++)
+                        int vc = br.ReadInt32();
+                        var sv = new Vector3[vc];
+                        var sn = new Vector3[vc];
+                        var su = new Vector2[vc];
+                        for (int i = 0; i < vc; i++)
                             sv[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle()) * BallRadius;
-                        for (int i = 0; i < src; i++)
+                        for (int i = 0; i < vc; i++)
                             sn[i] = new Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
-                        for (int i = 0; i < src; i++)
+                        for (int i = 0; i < vc; i++)
                             su[i] = new Vector2(br.ReadSingle(), br.ReadSingle());
                         int tc = br.ReadInt32();
                         var sf = new int[tc * 3];
                         for (int i = 0; i < sf.Length; i++) sf[i] = br.ReadInt32();
 
                         // Each vertex is duplicated with an inverted normal, so the back copy
-                        // occupies indices src through 2·src-1.
-                        var verts = new Vector3[src * 2];
-                        var normals = new Vector3[src * 2];
-                        var uvs = new Vector2[src * 2];
-                        for (int i = 0; i < src; i++)
+                        // occupies indices vc through 2·vc-1.
+                        var verts = new Vector3[vc * 2];
+                        var normals = new Vector3[vc * 2];
+                        var uvs = new Vector2[vc * 2];
+                        for (int i = 0; i < vc; i++)
                         {
                             verts[i] = sv[i];
-                            verts[i + src] = sv[i];
+                            verts[i + vc] = sv[i];
                             normals[i] = sn[i];
-                            normals[i + src] = -sn[i];
+                            normals[i + vc] = -sn[i];
                             uvs[i] = su[i];
-                            uvs[i + src] = su[i];
+                            uvs[i + vc] = su[i];
                         }
                         var tris = new int[sf.Length * 2];
                         Array.Copy(sf, tris, sf.Length);
@@ -822,9 +822,9 @@ namespace NeroMod
                         {
                             // The back faces swap their second and third indices, reversing
                             // winding so they face inward with the inverted normals.
-                            tris[sf.Length + i] = sf[i] + src;
-                            tris[sf.Length + i + 1] = sf[i + 2] + src;
-                            tris[sf.Length + i + 2] = sf[i + 1] + src;
+                            tris[sf.Length + i] = sf[i] + vc;
+                            tris[sf.Length + i + 1] = sf[i + 2] + vc;
+                            tris[sf.Length + i + 2] = sf[i + 1] + vc;
                         }
                         var mesh = new Mesh();
                         mesh.name = "NeroballMesh";
@@ -836,7 +836,7 @@ namespace NeroMod
                         mesh.triangles = tris;
                         mesh.RecalculateBounds();
                         _ballMesh = mesh;
-                        UnityEngine.Debug.Log($"[Neroball] loaded neroball_mesh.bin ({src} verts, {tc} tris, double-sided)");
+                        UnityEngine.Debug.Log($"[Neroball] loaded neroball_mesh.bin ({vc} verts, {tc} tris, double-sided)");
                         return _ballMesh;
                     }
                 }
