@@ -1,13 +1,6 @@
-using BepInEx;
-using HarmonyLib;
-using System;
 using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
-using Jotunn.Managers;
-using Jotunn.Entities;
-using Jotunn.Configs;
-using Object = UnityEngine.Object;
 
 namespace NeroMod
 {
